@@ -3,21 +3,16 @@ using System;
 using System.Linq;
 using Wlniao;
 using Wlniao.i;
-using Wlniao.WeAPP;
-using Wlniao.Data;
-using Wlniao.Tencent;
-using Wlniao.Text;
 using System.Data;
 using System.Diagnostics;
 using Wlniao.Serialization;
-using Wlniao.Validation;
-using Wlniao.XCore;
 using App.Models;
 
 namespace App.Controllers
 {
     public partial class appController : iController
     {
+        MyContext db => HttpContext.RequestServices.GetService(typeof(MyContext)) as MyContext;
         /// <summary>
         /// 定制问卷问题管理
         /// </summary>

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using Microsoft.AspNetCore.Mvc;
 using Wlniao;
-using Models;
+using App.Models;
 namespace App.Controllers
 {
     /// <summary>
@@ -11,8 +11,17 @@ namespace App.Controllers
     /// row per fee item and unit price for paid sales, then negative refund rows, a totals row and
     /// the sign-off line.
     /// </summary>
-    public class chartController : Wlniao.i.iController
+    public partial class chartController : Wlniao.i.iController
     {
+        MyContext db => HttpContext.RequestServices.GetService(typeof(MyContext)) as MyContext;
+        // The report period from the request (yyyy-MM-dd, today when absent), inclusive at both
+        // ends: end is the last second of its day.
+        DateTime start => DateTime.TryParse(GetRequest("start"), out var day) ? day.Date : DateTime.Today;
+        DateTime end => (DateTime.TryParse(GetRequest("end"), out var day) ? day.Date : DateTime.Today).AddDays(1).AddSeconds(-1);
+        // The organisation to report on; empty for all.
+        string organ => GetRequest("organ");
+        string borderStyle = "1px solid #000";
+        string summarStyle = "font-weight:bolder;";
         public IActionResult skhzb()
         {
             // Each enabled payment setting adds one column, so both flags must be applied in the
