@@ -177,10 +177,10 @@ namespace App.Controllers
                     size = GetRequestInt("rows"),
                     total = db.Question.Where(a => a.wkey == _wkey && a.isdel == 0 && a.questionary == questionary).Count()
                 };
-                // The second OrderBy replaces the first rather than refining it, so rows are
-                // sorted by the numeric value of index; ToInt runs in memory after ToList, and the
-                // whole filtered set is returned regardless of page and size.
-                foreach (var m in db.Question.Where(a => a.wkey == _wkey && a.isdel == 0 && a.questionary == questionary).OrderBy(a => a.index).OrderBy(c => c.index.ToInt()).ToList())
+                // The database sorts by index as text; after ToList the rows are sorted in memory
+                // by the numeric value of index (ToInt), the text order kept among equal numbers.
+                // The whole filtered set is returned regardless of page and size.
+                foreach (var m in db.Question.Where(a => a.wkey == _wkey && a.isdel == 0 && a.questionary == questionary).OrderBy(a => a.index).ToList().OrderBy(c => c.index.ToInt()))
                 {
                     string typename = "";
                     // Type codes: 0 rating, 1 single choice, 2 multiple choice, 3 free text; any

@@ -1,4 +1,6 @@
 using System.Net;
+using System.Text;
+using System.Text.Json;
 using App.Models;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
@@ -28,4 +30,12 @@ public class AppFactory : WebApplicationFactory<Program>
     }
 
     public async Task<string> Page(string url) => WebUtility.HtmlDecode(await CreateClient().GetStringAsync(url));
+
+    // Posts a form such as "method=set&id=1" and reads the JSON answer; default for an empty body.
+    public async Task<JsonElement> Call(string url, string form)
+    {
+        var answer = await CreateClient().PostAsync(url, new StringContent(form, Encoding.UTF8, "application/x-www-form-urlencoded"));
+        var body = await answer.Content.ReadAsStringAsync();
+        return body == "" ? default : JsonDocument.Parse(body).RootElement;
+    }
 }
