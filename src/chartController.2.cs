@@ -32,7 +32,7 @@ namespace App.Controllers
                 // A range from the 1st to the last day of one month, e.g. 2023-02-01 to
                 // 2023-02-28, is labelled as that month; a full calendar year is labelled as the
                 // year; any other range shows both dates.
-                if (start.AddMonths(1).AddDays(-1).ToString("yyyy-MM-dd") == end.ToString("yyyy-MM-dd"))
+                if (start.Day == 1 && start.AddMonths(1).AddDays(-1).ToString("yyyy-MM-dd") == end.ToString("yyyy-MM-dd"))
                 {
                     label = "时间：" + start.ToString("yyyy-MM") + "月";
                 }
@@ -80,7 +80,7 @@ namespace App.Controllers
                 var f = fs.Where(x => x.id == a.feescale).FirstOrDefault();
                 // A refund with no matching fee is shown under the name "其他" with an empty code.
                 if (f == null) f = new FeeScale { name = "其他", feenumber = "", price = 0 };
-                // One student lookup is made per refund row.
+                // One student lookup is made per refund row; a missing student leaves its cells empty.
                 var u = db.Student.Where(x => x.wkey == _wkey && x.id == a.student).FirstOrDefault();
                 string s = "<tr>";
                 // The row number increments only for rendered rows, so t also tells whether any
@@ -88,8 +88,8 @@ namespace App.Controllers
                 s += "<td style=\"border:" + borderStyle + "\">" + (++t) + "</td>";
                 s += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(f.feenumber) + "</td>";
                 s += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(f.name) + "</td>";
-                s += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(u.name) + "</td>";
-                s += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(u.studentid) + "</td>";
+                s += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(u?.name) + "</td>";
+                s += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(u?.studentid) + "</td>";
                 // A quantity of zero is shown as an empty cell rather than 0.00.
                 s += "<td style=\"border:" + borderStyle + "\">" + (a.count.ToString("F2") == "0.00" ? "" : a.count.ToString("F2")) + "</td>";
                 s += "<td style=\"text-align:right;border:" + borderStyle + "\">" + a.amount.ToString("F2") + "</td>";

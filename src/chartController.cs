@@ -39,12 +39,12 @@ namespace App.Controllers
             html += "<tr><td colspan=\"" + colspan + "\" style=\"font-weight:bolder;font-size:18pt;line-height:30pt;border:" + borderStyle + "\">" + title + "</td></tr>";
             var bzs = "日期：" + start.ToString("yyyy-MM-dd");
             // The period label depends on the range. The same day prints one date. A range from a
-            // day to the day before the same date next month prints the month, and a year-long
+            // month's 1st to its last day prints the month, and a year-long
             // range prints the year. Any other range prints both dates.
             if(start.ToString("yyyy-MM-dd")!=end.ToString("yyyy-MM-dd"))
             {
                 var aer = start.AddMonths(1); aer = aer.AddDays(-1);
-                if (aer.ToString("yyyy-MM-dd") == end.ToString("yyyy-MM-dd"))
+                if (start.Day == 1 && aer.ToString("yyyy-MM-dd") == end.ToString("yyyy-MM-dd"))
                 {
                     bzs = "时间：" + start.ToString("yyyy-MM") + "月";
                 }

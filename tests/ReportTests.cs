@@ -61,14 +61,16 @@ public class ReportTests
         using var app = WithFees();
         Refund(app, "r1", 0, 1, 30);
         Refund(app, "r2", 1, 2, 50, "s2", "2026-03-20 09:00");
+        Refund(app, "r3", 0, 1, 10, "gone", "2026-03-25 09:00");
         var rows = await Table(app, "/chart/tfmxb?start=2026-03-01&end=2026-03-31");
         Assert.Equal("示范学校退费明细表", rows[0][0]);
         Assert.Equal(new[]
         {
             new[] { "1", "F1", "校服", "张三", "001", "1.00", "30.00", "2026-03-12", "原因r1" },
             new[] { "2", "F1", "校服", "李四", "002", "2.00", "50.00", "2026-03-20", "原因r2" },
+            new[] { "3", "F1", "校服", "", "", "1.00", "10.00", "2026-03-25", "原因r3" },
         }, Numbered(rows));
-        Assert.Equal(new[] { "", "", "合计", "", "", "3", "80.00", "", "" }, Totals(rows));
+        Assert.Equal(new[] { "", "", "合计", "", "", "4", "90.00", "", "" }, Totals(rows));
     }
 
     [Fact]
