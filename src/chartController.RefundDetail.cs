@@ -22,10 +22,10 @@ namespace App.Controllers
         {
             // Column count for the report; every colspan row and the signature row must add up to
             // this many cells (nine).
-            int c = 9;
+            int colspan = 9;
             string table = "";
             string title = WebUtility.HtmlEncode(Organ.GetFullName(icommon, organ)) + "退费明细表";
-            table += "<tr><td colspan=\"" + c + "\" style=\"font-weight:bolder;font-size:18pt;line-height:30pt;border:" + borderStyle + "\">" + title + "</td></tr>";
+            table += "<tr><td colspan=\"" + colspan + "\" style=\"font-weight:bolder;font-size:18pt;line-height:30pt;border:" + borderStyle + "\">" + title + "</td></tr>";
             string label = "日期：" + start.ToString("yyyy-MM-dd");
             if (start.ToString("yyyy-MM-dd") != end.ToString("yyyy-MM-dd"))
             {
@@ -45,7 +45,7 @@ namespace App.Controllers
                     label = "时间：" + start.ToString("yyyy-MM-dd") + " 至 " + end.ToString("yyyy-MM-dd");
                 }
             }
-            table += "<tr><td colspan=\"" + c + "\" style=\"text-align:left;border:" + borderStyle + "\">&nbsp;" + label + "</td></tr>";
+            table += "<tr><td colspan=\"" + colspan + "\" style=\"text-align:left;border:" + borderStyle + "\">&nbsp;" + label + "</td></tr>";
             string head = "<tr style=\"\">";
             head += "<td style=\"font-weight:bolder;width:30pt;border:" + borderStyle + "\">序号</td>";
             head += "<td style=\"font-weight:bolder;width:52pt;border:" + borderStyle + "\">" + icommon.GetLabel("feenumber", "缴费代码") + "</td>";
@@ -64,74 +64,71 @@ namespace App.Controllers
             var testIds = db.FeeScale.Where(w => w.wkey == _wkey && w.feenumber.StartsWith("TEST")).Select(s => s.id).ToArray();
             // Only refunds with state 3 count; the creation time is compared as a Unix value
             // against both ends of the period, inclusive.
-            Expression<Func<Models.Refund, bool>> whe = r => r.wkey == _wkey && r.state == 3 && r.create >= DateTools.GetUnix(start) && r.create <= DateTools.GetUnix(end) && !testIds.Contains(r.feescale);
+            Expression<Func<Refund, bool>> where = r => r.wkey == _wkey && r.state == 3 && r.create >= DateTools.GetUnix(start) && r.create <= DateTools.GetUnix(end) && !testIds.Contains(r.feescale);
             if (!string.IsNullOrEmpty(organ))
             {
                 // An empty organ means all paying units; otherwise rows are limited to that unit.
-                whe = whe.And(a => a.organ == organ);
+                where = where.And(a => a.organ == organ);
             }
-            int t = 0;
+            int count = 0;
             // All fee scales are loaded once and matched in memory, so refunds whose fee has been
             // removed still show a row.
-            var fs = db.FeeScale.Where(a => a.wkey == _wkey).ToList();
-            var lf = db.Refund.Where(whe).ToList();
-            foreach (var a in lf.OrderBy(a => a.create))
+            var scales = db.FeeScale.Where(a => a.wkey == _wkey).ToList();
+            var refunds = db.Refund.Where(where).ToList();
+            foreach (var refund in refunds.OrderBy(a => a.create))
             {
-                var f = fs.Where(x => x.id == a.feescale).FirstOrDefault();
+                var fs = scales.Where(x => x.id == refund.feescale).FirstOrDefault();
                 // A refund with no matching fee is shown under the name "其他" with an empty code.
-                if (f == null) f = new FeeScale { name = "其他", feenumber = "", price = 0 };
+                if (fs == null) fs = new FeeScale { name = "其他", feenumber = "", price = 0 };
                 // One student lookup is made per refund row; a missing student leaves its cells empty.
-                var u = db.Student.Where(x => x.wkey == _wkey && x.id == a.student).FirstOrDefault();
-                string s = "<tr>";
-                // The row number increments only for rendered rows, so t also tells whether any
+                var student = db.Student.Where(x => x.wkey == _wkey && x.id == refund.student).FirstOrDefault();
+                string row = "<tr>";
+                // The row number increments only for rendered rows, so count also tells whether any
                 // rows exist.
-                s += "<td style=\"border:" + borderStyle + "\">" + (++t) + "</td>";
-                s += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(f.feenumber) + "</td>";
-                s += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(f.name) + "</td>";
-                s += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(u?.name) + "</td>";
-                s += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(u?.studentid) + "</td>";
+                row += "<td style=\"border:" + borderStyle + "\">" + (++count) + "</td>";
+                row += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(fs.feenumber) + "</td>";
+                row += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(fs.name) + "</td>";
+                row += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(student?.name) + "</td>";
+                row += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(student?.studentid) + "</td>";
                 // A quantity of zero is shown as an empty cell rather than 0.00.
-                s += "<td style=\"border:" + borderStyle + "\">" + (a.count.ToString("F2") == "0.00" ? "" : a.count.ToString("F2")) + "</td>";
-                s += "<td style=\"text-align:right;border:" + borderStyle + "\">" + a.amount.ToString("F2") + "</td>";
-                s += "<td style=\"border:" + borderStyle + "\">" + DateTools.FormatUnix(a.create, "yyyy-MM-dd") + "</td>";
-                s += "<td style=\"text-align:left;border:" + borderStyle + "\">" + WebUtility.HtmlEncode(a.reasons) + "</td>";
-                s += "</tr>";
+                row += "<td style=\"border:" + borderStyle + "\">" + (refund.count.ToString("F2") == "0.00" ? "" : refund.count.ToString("F2")) + "</td>";
+                row += "<td style=\"text-align:right;border:" + borderStyle + "\">" + refund.amount.ToString("F2") + "</td>";
+                row += "<td style=\"border:" + borderStyle + "\">" + DateTools.FormatUnix(refund.create, "yyyy-MM-dd") + "</td>";
+                row += "<td style=\"text-align:left;border:" + borderStyle + "\">" + WebUtility.HtmlEncode(refund.reasons) + "</td>";
+                row += "</tr>";
                 // Any cell holding exactly 0.00, such as a zero amount, is blanked.
-                table += s.Replace(">0.00</td>", "></td>");
+                table += row.Replace(">0.00</td>", "></td>");
             }
             // The totals row is written only when at least one refund was listed.
-            if (t > 0)
+            if (count > 0)
             {
-                double tf = lf.Sum(a => a.amount);
-                string e = "<tr>";
-                e += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
-                e += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
-                e += "<td style=\"" + summarStyle + "border:" + borderStyle + "\">合计</td>";
-                e += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
-                e += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
+                string total = "<tr>";
+                total += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
+                total += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
+                total += "<td style=\"" + summarStyle + "border:" + borderStyle + "\">合计</td>";
+                total += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
+                total += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
                 // A whole-number quantity total drops its ".00", e.g. 12.00 becomes 12.
-                e += "<td style=\"" + summarStyle + "border:" + borderStyle + "\">" + lf.Sum(a => a.count).ToString("F2").Replace(".00", "") + "</td>";
-                e += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + lf.Sum(a => a.amount).ToString("F2") + "</td>";
-                e += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
-                e += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
-                e += "</tr>";
-                table += e.Replace(">0.00</td>", "></td>");
+                total += "<td style=\"" + summarStyle + "border:" + borderStyle + "\">" + refunds.Sum(a => a.count).ToString("F2").Replace(".00", "") + "</td>";
+                total += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + refunds.Sum(a => a.amount).ToString("F2") + "</td>";
+                total += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
+                total += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
+                total += "</tr>";
+                table += total.Replace(">0.00</td>", "></td>");
             }
-            {
-                // The signature row is always added, even for an empty period.
-                string foot = "<tr>";
-                foot += "<td style=\"border:0\"></td>";
-                foot += "<td style=\"border:0;text-align:left;\">制表：</td>";
-                foot += "<td style=\"border:0\"></td>";
-                foot += "<td style=\"border:0\"></td>";
-                foot += "<td style=\"border:0;text-align:left;\">审核：</td>";
-                foot += "<td style=\"border:0\"></td>";
-                foot += "<td style=\"border:0\"></td>";
-                foot += "<td style=\"border:0;text-align:left;\">财务：</td>";
-                foot += "<td style=\"border:0\"></td>";
-                foot += "</tr>";
-                table += foot;
-            }
+            // The signature row is always added, even for an empty period.
+            string foot = "<tr>";
+            foot += "<td style=\"border:0\"></td>";
+            foot += "<td style=\"border:0;text-align:left;\">制表：</td>";
+            foot += "<td style=\"border:0\"></td>";
+            foot += "<td style=\"border:0\"></td>";
+            foot += "<td style=\"border:0;text-align:left;\">审核：</td>";
+            foot += "<td style=\"border:0\"></td>";
+            foot += "<td style=\"border:0\"></td>";
+            foot += "<td style=\"border:0;text-align:left;\">财务：</td>";
+            foot += "<td style=\"border:0\"></td>";
+            foot += "</tr>";
+            table += foot;
             ViewBag.Table = table;
             return View("~/Views/_chart.cshtml");
         }
