@@ -37,31 +37,29 @@ namespace App.Controllers
             var html = "";
             var title = Wlniao.i.Organ.GetFullName(icommon,organ) + "收款汇总表";
             html += "<tr><td colspan=\"" + colspan + "\" style=\"font-weight:bolder;font-size:18pt;line-height:30pt;border:" + borderStyle + "\">" + title + "</td></tr>";
-            var bzs = "日期：" + start.ToString("yyyy-MM-dd");
+            var label = "日期：" + start.ToString("yyyy-MM-dd");
             // The period label depends on the range. The same day prints one date. A range from a
-            // month's 1st to its last day prints the month, and a year-long
-            // range prints the year. Any other range prints both dates.
+            // month's 1st to its last day prints the month, and a year-long range prints the year. Any
+            // other range prints both dates.
             if(start.ToString("yyyy-MM-dd")!=end.ToString("yyyy-MM-dd"))
             {
-                var aer = start.AddMonths(1); aer = aer.AddDays(-1);
-                if (start.Day == 1 && aer.ToString("yyyy-MM-dd") == end.ToString("yyyy-MM-dd"))
+                if (start.Day == 1 && start.AddMonths(1).AddDays(-1).ToString("yyyy-MM-dd") == end.ToString("yyyy-MM-dd"))
                 {
-                    bzs = "时间：" + start.ToString("yyyy-MM") + "月";
+                    label = "时间：" + start.ToString("yyyy-MM") + "月";
                 }
                 else
                 {
-                    aer = start.AddYears(1); aer = aer.AddDays(-1);
-                    if (aer.ToString("yyyy-MM-dd") == end.ToString("yyyy-MM-dd"))
+                    if (start.AddYears(1).AddDays(-1).ToString("yyyy-MM-dd") == end.ToString("yyyy-MM-dd"))
                     {
-                        bzs = "时间：" + start.ToString("yyyy") + "年";
+                        label = "时间：" + start.ToString("yyyy") + "年";
                     }
                     else
                     {
-                        bzs = "时间：" + start.ToString("yyyy-MM-dd") + " 至 " + end.ToString("yyyy-MM-dd");
+                        label = "时间：" + start.ToString("yyyy-MM-dd") + " 至 " + end.ToString("yyyy-MM-dd");
                     }
                 }
             }
-            html += "<tr><td colspan=\"" + colspan + "\" style=\"text-align:left;border:" + borderStyle + "\">&nbsp;" + bzs + "</td></tr>";
+            html += "<tr><td colspan=\"" + colspan + "\" style=\"text-align:left;border:" + borderStyle + "\">&nbsp;" + label + "</td></tr>";
 
             string tr = "<tr style=\"\">";
             tr += "<td style=\"font-weight:bolder;width:30pt;border:" + borderStyle + "\">序号</td>";
@@ -174,17 +172,17 @@ namespace App.Controllers
 
             // Refunds are matched on state 3 and their creation time, not on a payment time, and
             // use the same test-item and organisation filters as sales.
-            Expression<Func<Refund, bool>> wheres = a => a.wkey == _wkey && a.state == 3 && a.create >= Wlniao.DateTools.GetUnix(start) && a.create <= Wlniao.DateTools.GetUnix(end) && !testIds.Contains(a.feescale);
+            Expression<Func<Refund, bool>> refundWhere = a => a.wkey == _wkey && a.state == 3 && a.create >= DateTools.GetUnix(start) && a.create <= DateTools.GetUnix(end) && !testIds.Contains(a.feescale);
             if (!string.IsNullOrEmpty(organ))
             {
-                wheres = ExpressionExtend.And<Refund>(wheres, a => a.organ == organ);
+                refundWhere = ExpressionExtend.And<Refund>(refundWhere, a => a.organ == organ);
             }
             // These hold the signed refund sums across all refund rows: quantity, cash balance
             // (payway 0) and bank transfer (payway 1). They are added to the sales totals.
-            var countAmount = 0D;
-            var countAmount0 = 0D;
-            var countAmount1 = 0D;
-            var list1 = db.Refund.Where(wheres).Select(
+            var refundCount = 0D;
+            var refundBalance = 0D;
+            var refundTransfer = 0D;
+            var refunds = db.Refund.Where(refundWhere).Select(
                 a =>
                 new
                 {
@@ -194,7 +192,7 @@ namespace App.Controllers
                     payway = a.payway,
                     price = (a.amount / a.count).ToString("F2")
                 }).ToList();
-            foreach (var feescale in list1.OrderBy(a => a.feescale).Select(a => a.feescale).Distinct())
+            foreach (var feescale in refunds.OrderBy(a => a.feescale).Select(a => a.feescale).Distinct())
             {
                 var fs = db.FeeScale.Where(a => a.wkey == _wkey && a.id == feescale).FirstOrDefault();
                 if (fs == null)
@@ -206,18 +204,18 @@ namespace App.Controllers
                         price = 0
                     };
                 }
-                var prices = list1.Where(a => a.feescale == feescale).OrderByDescending(a => a.price).Select(a => a.price).Distinct().ToArray();
+                var prices = refunds.Where(a => a.feescale == feescale).OrderByDescending(a => a.price).Select(a => a.price).Distinct().ToArray();
                 foreach (var price in prices)
                 {
-                    var items = list1.Where(a => a.feescale == feescale && a.price == price).ToList();
+                    var items = refunds.Where(a => a.feescale == feescale && a.price == price).ToList();
                     // Negating the values makes refunds show as negative quantity and amount, so
                     // adding them to the sales sums gives net figures.
-                    var countAmount0Item = items.Sum(a => -a.count);
-                    var countAmount1Item = items.Where(a => a.payway == 0).Sum(a => -a.amount);
-                    var countAmount2Item = items.Where(a => a.payway == 1).Sum(a => -a.amount);
-                    countAmount += countAmount0Item;
-                    countAmount0 += countAmount1Item;
-                    countAmount1 += countAmount2Item;
+                    var itemCount = items.Sum(a => -a.count);
+                    var itemBalance = items.Where(a => a.payway == 0).Sum(a => -a.amount);
+                    var itemTransfer = items.Where(a => a.payway == 1).Sum(a => -a.amount);
+                    refundCount += itemCount;
+                    refundBalance += itemBalance;
+                    refundTransfer += itemTransfer;
 
                     string item = "<tr>";
                     item += "<td style=\"border:" + borderStyle + "\">" + (++count) + "</td>";
@@ -225,7 +223,7 @@ namespace App.Controllers
                     item += "<td style=\"border:" + borderStyle + "\">" + fs.product + "</td>";
                     item += "<td style=\"border:" + borderStyle + "\">" + fs.name + "</td>";
                     item += "<td style=\"text-align:right;border:" + borderStyle + "\">" + price + "</td>";
-                    item += "<td style=\"border:" + borderStyle + "\">" + (countAmount0Item).ToString("F2").Replace(".00", "") + "</td>";
+                    item += "<td style=\"border:" + borderStyle + "\">" + itemCount.ToString("F2").Replace(".00", "") + "</td>";
                     // Refunds never fill the cash, card or online columns. Only the cash balance
                     // and bank transfer columns receive refund amounts.
                     if (payway1)
@@ -238,11 +236,11 @@ namespace App.Controllers
                     }
                     item += "<td style=\"text-align:right;border:" + borderStyle + "\"></td>";
                     // Refunds with payway 0 appear under cash balance and those with payway 1
-                    // under bank transfer. This matches where the totals row adds countAmount0 and
-                    // countAmount1.
-                    item += "<td style=\"text-align:right;border:" + borderStyle + "\">" + (countAmount1Item).ToString("F2") + "</td>";
-                    item += "<td style=\"text-align:right;border:" + borderStyle + "\">" + (countAmount2Item).ToString("F2") + "</td>";
-                    item += "<td style=\"text-align:right;border:" + borderStyle + "\">" + (countAmount1Item + countAmount2Item).ToString("F2") + "</td>";
+                    // under bank transfer. This matches where the totals row adds refundBalance and
+                    // refundTransfer.
+                    item += "<td style=\"text-align:right;border:" + borderStyle + "\">" + itemBalance.ToString("F2") + "</td>";
+                    item += "<td style=\"text-align:right;border:" + borderStyle + "\">" + itemTransfer.ToString("F2") + "</td>";
+                    item += "<td style=\"text-align:right;border:" + borderStyle + "\">" + (itemBalance + itemTransfer).ToString("F2") + "</td>";
                     item += "<td style=\"border:" + borderStyle + "\"></td>";
                     item += "</tr>";
                     html += item.Replace(">0.00</td>", "></td>");
@@ -252,7 +250,6 @@ namespace App.Controllers
             // With no sales and no refund rows, the totals row is skipped entirely.
             if (count > 0)
             {
-                var discount = list.Sum(a => a.discount);
                 string addtr = "<tr>";
                 addtr += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
                 addtr += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
@@ -261,7 +258,7 @@ namespace App.Controllers
                 addtr += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
                 // The total quantity is the sold quantity plus the negative refund quantity. For
                 // example, 10 sold and 2 refunded gives 8.
-                addtr += "<td style=\"" + summarStyle + "border:" + borderStyle + "\">" + ((list.Sum(a => a.count) + countAmount)).ToString("F2").Replace(".00","") + "</td>";
+                addtr += "<td style=\"" + summarStyle + "border:" + borderStyle + "\">" + (list.Sum(a => a.count) + refundCount).ToString("F2").Replace(".00","") + "</td>";
                 if (payway1)
                 {
                     addtr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + list.Where(a => a.payway == 1).Sum(a => (a.amount - a.discount)).ToString("F2") + "</td>";
@@ -273,11 +270,11 @@ namespace App.Controllers
                 addtr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + list.Where(a => (a.payway == 3 || a.payway == 4)).Sum(a => (a.amount - a.discount)).ToString("F2") + "</td>";
                 // The cash balance total is sales with payway 6 plus the negative refunds with
                 // payway 0.
-                addtr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + (list.Where(a => a.payway == 6).Sum(a => (a.amount - a.discount)) + countAmount0).ToString("F2") + "</td>";
+                addtr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + (list.Where(a => a.payway == 6).Sum(a => (a.amount - a.discount)) + refundBalance).ToString("F2") + "</td>";
                 // The bank transfer total is sales with payway 5 plus the negative refunds with
                 // payway 1.
-                addtr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + (list.Where(a => a.payway == 5).Sum(a => (a.amount - a.discount)) + countAmount1).ToString("F2") + "</td>";
-                addtr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + (list.Sum(a => ((a.amount - a.discount))) + countAmount0 + countAmount1).ToString("F2") + "</td>";
+                addtr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + (list.Where(a => a.payway == 5).Sum(a => (a.amount - a.discount)) + refundTransfer).ToString("F2") + "</td>";
+                addtr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + (list.Sum(a => (a.amount - a.discount)) + refundBalance + refundTransfer).ToString("F2") + "</td>";
                 addtr += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
                 addtr += "</tr>";
                 html += addtr.Replace(">0.00</td>", "></td>");
