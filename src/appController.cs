@@ -7,12 +7,13 @@ using System.Data;
 using System.Diagnostics;
 using Wlniao.Serialization;
 using App.Models;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace App.Controllers
 {
     public partial class appController : iController
     {
-        MyContext db => HttpContext.RequestServices.GetService(typeof(MyContext)) as MyContext;
+        MyContext db => HttpContext.RequestServices.GetService<MyContext>();
         /// <summary>
         /// 定制问卷问题管理
         /// </summary>

@@ -4,6 +4,7 @@ using System.Linq.Expressions;
 using Microsoft.AspNetCore.Mvc;
 using Wlniao;
 using App.Models;
+using Microsoft.Extensions.DependencyInjection;
 namespace App.Controllers
 {
     /// <summary>
@@ -13,7 +14,7 @@ namespace App.Controllers
     /// </summary>
     public partial class chartController : Wlniao.i.iController
     {
-        MyContext db => HttpContext.RequestServices.GetService(typeof(MyContext)) as MyContext;
+        MyContext db => HttpContext.RequestServices.GetService<MyContext>();
         // The report period from the request (yyyy-MM-dd, today when absent), inclusive at both
         // ends: end is the last second of its day.
         DateTime start => DateTime.TryParse(GetRequest("start"), out var day) ? day.Date : DateTime.Today;
